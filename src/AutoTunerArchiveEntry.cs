@@ -83,3 +83,16 @@ public sealed record AutoTunerArchiveEntry
         }
     }
 }
+
+public enum ArchiveCompressionMethod : ushort
+{
+    Stored = 0,
+    Deflate = 8,
+}
+
+public enum ConventionalMemoryHint
+{
+    None = 0,
+    Flash,
+    Eeprom,
+}

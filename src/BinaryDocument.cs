@@ -477,6 +477,16 @@ public sealed class ByteSearchPattern
     }
 }
 
+public enum BytePatternParseError
+{
+    None,
+    Empty,
+    OddNibbleCount,
+    PartialWildcard,
+    InvalidHexCharacter,
+    NonAsciiCharacter,
+}
+
 public sealed record BytePatternSearchOptions
 {
     public const int DefaultMaximumMaterializedMatches = 100_000;

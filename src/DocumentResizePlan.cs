@@ -33,3 +33,10 @@ public sealed class DocumentResizePlan
     public ByteRange? AddedRange { get; }
     public ByteRange? TruncatedRange { get; }
 }
+
+public enum DocumentResizeKind
+{
+    Unchanged,
+    Expanded,
+    Truncated,
+}

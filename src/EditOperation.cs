@@ -181,3 +181,9 @@ public sealed class FillDifferenceSnapshot
         return null;
     }
 }
+
+public enum FillDifferenceSide
+{
+    Left,
+    Right,
+}

@@ -64,3 +64,24 @@ public sealed record RawBoundaryCandidate(
     bool IsMidpoint,
     bool DividesFileEvenly,
     string Evidence);
+
+public enum RawHalfPattern
+{
+    Different,
+    MostlyIdentical,
+    ExactDuplicate,
+}
+
+public enum RawPaddingLocation
+{
+    Leading,
+    Interior,
+    Trailing,
+}
+
+public enum RawAnalysisConfidence
+{
+    Low,
+    Medium,
+    High,
+}

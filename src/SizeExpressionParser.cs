@@ -94,3 +94,12 @@ public static class SizeExpressionParser
         return true;
     }
 }
+
+public enum SizeExpressionError
+{
+    None,
+    Empty,
+    InvalidFormat,
+    Overflow,
+    OutOfRange,
+}

@@ -60,6 +60,22 @@ public readonly record struct DifferenceRegion
     public bool IsFill => Kind == DifferenceRegionKind.Fill;
 }
 
+public enum DifferenceRegionKind
+{
+    Normal,
+    LongOrRepeating,
+    Fill,
+}
+
+[Flags]
+public enum DifferenceRegionKindMask
+{
+    Normal = 1,
+    LongOrRepeating = 2,
+    Fill = 4,
+    All = Normal | LongOrRepeating | Fill,
+}
+
 /// <summary>Unveränderlicher Schnappschuss einer bitweisen Unterschiedsmarkierung.</summary>
 public sealed class DiffSnapshot
 {

@@ -1,0 +1,3 @@
+namespace FlashEditor.Core;
+
+public readonly record struct DifferenceBlockTransferPlan(ByteRange Range, long SourceVersion, long TargetVersion);
