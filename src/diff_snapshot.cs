@@ -602,7 +602,7 @@ public sealed class DiffSnapshot
         }
 
         // Ein Block, der vor dem Bereich beginnt und in ihn hineinreicht, zählt ebenfalls.
-        if (range.Start > 0 && IsDifferent(range.Start) && IsDifferent(range.Start - 1))
+        if (!range.IsEmpty && range.EndExclusive <= Length && range.Start > 0 && IsDifferent(range.Start) && IsDifferent(range.Start - 1))
             count++;
 
         return count;
