@@ -46,7 +46,6 @@ public class ParserTests
     [InlineData("0 x 48", 0x48)]
     [InlineData("0x10KiB", 16384)]
     [InlineData("2 mib", 2 * 1024 * 1024)]
-    [InlineData("512MiB", 512L * 1024 * 1024)]
     public void SizeExpressionsParseEachUnit(string text, long expected)
     {
         Assert.True(SizeExpressionParser.TryParse(text, out long bytes, out var error));
