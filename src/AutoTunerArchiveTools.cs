@@ -75,15 +75,12 @@ public static class AutoTunerArchiveTools
             ?? throw new ArchiveSafetyException("Das Manifest ist leer.");
         if (manifest.Schema != AutoTunerArchiveManifest.CurrentSchema)
             throw new ArchiveSafetyException($"Das Manifest hat ein unbekanntes Schema „{manifest.Schema}“.");
-        if (File.Exists(outputPath))
-            throw new ArchiveSafetyException($"Die Ausgabedatei „{outputPath}“ existiert bereits und wird nicht überschrieben.");
 
         string root = Path.GetDirectoryName(Path.GetFullPath(manifestPath))!;
         var changed = new List<ArchiveChangedEntry>();
         var warnings = new List<string>();
         using var output = new MemoryStream();
         using var central = new MemoryStream();
-        int count = 0;
         foreach (AutoTunerArchiveManifestEntry entry in manifest.Entries.OrderBy(entry => entry.Order))
         {
             if (!IsSafeName(entry.Name))
@@ -107,15 +104,14 @@ public static class AutoTunerArchiveTools
             WriteHeader(output, false, name, entry, crc.Value, data.Length, content.Length, localHeaderOffset);
             output.Write(data);
             WriteHeader(central, true, name, entry, crc.Value, data.Length, content.Length, localHeaderOffset);
-            count++;
         }
 
         long centralOffset = output.Position;
         central.WriteTo(output);
         var end = new byte[EndRecordLength];
         BinaryPrimitives.WriteUInt32LittleEndian(end, EndRecordSignature);
-        BinaryPrimitives.WriteUInt16LittleEndian(end.AsSpan(8), (ushort)count);
-        BinaryPrimitives.WriteUInt16LittleEndian(end.AsSpan(10), (ushort)count);
+        BinaryPrimitives.WriteUInt16LittleEndian(end.AsSpan(8), (ushort)manifest.Entries.Count);
+        BinaryPrimitives.WriteUInt16LittleEndian(end.AsSpan(10), (ushort)manifest.Entries.Count);
         BinaryPrimitives.WriteUInt32LittleEndian(end.AsSpan(12), (uint)central.Length);
         BinaryPrimitives.WriteUInt32LittleEndian(end.AsSpan(16), (uint)centralOffset);
         output.Write(end);
@@ -304,7 +300,7 @@ public static class AutoTunerArchiveTools
     }
 
     private static bool IsSafeName(string name) =>
-        name.Length > 0 && !name.StartsWith('/') && !name.Contains('\\') && !(name.Length >= 2 && name[1] == ':')
+        name.Length > 0 && !name.Contains('\\') && !(name.Length >= 2 && name[1] == ':')
         && !Path.IsPathRooted(name) && !name.Split('/').Contains("..");
 
     private static void WriteNewFile(string path, byte[] content)
