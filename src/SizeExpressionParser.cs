@@ -47,10 +47,10 @@ public static class SizeExpressionParser
             multiplier = 1024;
             normalized = normalized[..^3];
         }
-        else if (normalized.EndsWith("B", StringComparison.OrdinalIgnoreCase))
+        else if (normalized.EndsWith("B", StringComparison.OrdinalIgnoreCase)
+            && !normalized.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
         {
-            // A trailing B after hex digits is taken as the unit, so "0xAB" parses as 0xA bytes,
-            // not 0xAB.
+            // After 0x a trailing B is a hex digit, not the unit, so "0xAB" parses as 0xAB.
             normalized = normalized[..^1];
         }
         if (normalized.Length == 0)

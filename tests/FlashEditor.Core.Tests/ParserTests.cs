@@ -44,6 +44,7 @@ public class ParserTests
     [InlineData("4096", 4096)]
     [InlineData("1_000 B", 1000)]
     [InlineData("0 x 48", 0x48)]
+    [InlineData("0xAB", 0xAB)]
     [InlineData("0x10KiB", 16384)]
     [InlineData("2 mib", 2 * 1024 * 1024)]
     public void SizeExpressionsParseEachUnit(string text, long expected)
