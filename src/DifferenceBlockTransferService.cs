@@ -454,8 +454,8 @@ public static class DifferenceBlockTransferService
         if (payload.Range.Start < 0 || payload.Range.IsEmpty || payload.Bytes.Length != payload.Range.Length)
             throw new InvalidOperationException("Der kopierte Bereich ist unvollständig oder ungültig.");
 
-        long persistent = 0;
-        long adjacent = 0;
+        long differenceByteCount = 0;
+        long differenceBlockCount = 0;
         bool previousDifferent = false;
         for (int index = 0; index < payload.Bytes.Length; index++)
         {
@@ -464,15 +464,15 @@ public static class DifferenceBlockTransferService
             bool different = offset >= target.Length || target.GetByte(offset) != payload.Bytes[index];
             if (different)
             {
-                // persistent counts differing bytes; adjacent counts runs of them. Example:
-                // differences at 0,1 and 5 give persistent 3 and adjacent 2.
-                persistent++;
+                // Counts differing bytes and the runs they form. Example: differences at 0,1 and 5
+                // give 3 bytes in 2 blocks.
+                differenceByteCount++;
                 if (!previousDifferent)
-                    adjacent++;
+                    differenceBlockCount++;
             }
             previousDifferent = different;
         }
-        return new TransferDifferenceSummary(persistent, adjacent);
+        return new TransferDifferenceSummary(differenceByteCount, differenceBlockCount);
     }
 
     /// <summary>
