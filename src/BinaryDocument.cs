@@ -264,7 +264,7 @@ public sealed class BinaryDocument
         // The checked subtraction and addition run in long, so the new length can exceed
         // int.MaxValue without wrapping; the next line turns that case into a clear error instead
         // of a failed allocation.
-        var newLength = checked(unchecked(_data.Length) - removeLength + unchecked(inserted.Length));
+        var newLength = checked(_data.Length - removeLength + inserted.Length);
         if (newLength > int.MaxValue) throw new InvalidOperationException("Die Datei ist für diese Version zu groß.");
 
         // Equal lengths overwrite in place and keep the same array; any other edit builds a new
@@ -282,8 +282,8 @@ public sealed class BinaryDocument
         // Example: a length-10 buffer, offset 2, remove 3, insert 5 gives a length-12 result; the
         // tail starts at 5 in the old data, lands at 7 in the new, and is 5 bytes long.
         var removedEnd = checked((int)(offset + removeLength));
-        var insertedEnd = checked((int)(offset + unchecked(inserted.Length)));
-        var tail = checked(unchecked(_data.Length) - removedEnd);
+        var insertedEnd = checked((int)(offset + inserted.Length));
+        var tail = checked(_data.Length - removedEnd);
         Buffer.BlockCopy(_data, removedEnd, next, insertedEnd, tail);
         _data = next;
     }

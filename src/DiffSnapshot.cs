@@ -213,7 +213,7 @@ public sealed class DiffSnapshot
         }
 
         // Nachfolgende gleiche Bytes finden, auch über Wortgrenzen hinweg.
-        uint upperMask = bit == 0 ? 0xffffffff : uint.MaxValue << bit;
+        uint upperMask = uint.MaxValue << bit;
         uint upperEqual = ~_words[wordIndex] & upperMask;
         long blockEnd;
         if (upperEqual != 0)
@@ -303,7 +303,7 @@ public sealed class DiffSnapshot
     /// </summary>
     public IReadOnlyList<DifferenceRegion> GetRegions(long maximumSpan, int maximumCount = 10_000)
     {
-        return GetRegions(maximumSpan, long.MaxValue, maximumCount, (DifferencePatternSnapshot?)null);
+        return GetRegions(maximumSpan, long.MaxValue, maximumCount, null);
     }
 
     /// <summary>
@@ -577,7 +577,7 @@ public sealed class DiffSnapshot
     {
         long count = 0;
         foreach (var (wordIndex, mask) in EnumerateWordMasks(range))
-            count += System.Numerics.BitOperations.PopCount(_words[wordIndex] & mask);
+            count += BitOperations.PopCount(_words[wordIndex] & mask);
         return count;
     }
 
@@ -598,7 +598,7 @@ public sealed class DiffSnapshot
             if (wordIndex > 0 && (_words[wordIndex - 1] & 0x80000000u) != 0)
                 starts &= ~1u;
 
-            count += System.Numerics.BitOperations.PopCount(starts & mask);
+            count += BitOperations.PopCount(starts & mask);
         }
 
         // Ein Block, der vor dem Bereich beginnt und in ihn hineinreicht, zählt ebenfalls.

@@ -81,7 +81,7 @@ public static class FillDifferenceClassifier
 
             // The checked cast throws instead of wrapping if an offset ever exceeds int range.
             byte value = data[checked((int)offset)];
-            if (value is not (byte)0x00 and not (byte)0xFF)
+            if (value is not 0x00 and not 0xFF)
             {
                 offset++;
                 continue;

@@ -85,7 +85,7 @@ public static class SizeExpressionParser
             return false;
         }
         // Zero passes parsing and is rejected here as OutOfRange.
-        if (result < (ulong)MinimumSizeBytes || result > (ulong)MaximumSizeBytes)
+        if (result < MinimumSizeBytes || result > MaximumSizeBytes)
         {
             error = SizeExpressionError.OutOfRange;
             return false;
