@@ -129,7 +129,7 @@ public sealed class DiffSnapshot
         {
             if (word != 0)
             {
-                int trailing = TrailingZeroCount(word);
+                int trailing = BitOperations.TrailingZeroCount(word);
                 long found = ((long)wordIndex << 5) + trailing;
                 // Set bits at or past Length are not reported as differences.
                 return found < Length ? found : null;
@@ -164,7 +164,7 @@ public sealed class DiffSnapshot
         {
             if (word != 0)
             {
-                int leading = 31 - LeadingZeroCount(word);
+                int leading = 31 - BitOperations.LeadingZeroCount(word);
                 return ((long)wordIndex << 5) + leading;
             }
 
@@ -193,7 +193,7 @@ public sealed class DiffSnapshot
         long blockStart;
         if (lowerEqual != 0)
         {
-            int leading = 31 - LeadingZeroCount(lowerEqual);
+            int leading = 31 - BitOperations.LeadingZeroCount(lowerEqual);
             blockStart = wordStart + leading + 1;
         }
         else
@@ -207,7 +207,7 @@ public sealed class DiffSnapshot
                 blockStart = 0;
             else
             {
-                int leading = 31 - LeadingZeroCount(~_words[previous]);
+                int leading = 31 - BitOperations.LeadingZeroCount(~_words[previous]);
                 blockStart = ((long)previous << 5) + leading + 1;
             }
         }
@@ -218,7 +218,7 @@ public sealed class DiffSnapshot
         long blockEnd;
         if (upperEqual != 0)
         {
-            int trailing = TrailingZeroCount(upperEqual);
+            int trailing = BitOperations.TrailingZeroCount(upperEqual);
             // The block ends one byte before the first equal bit at or above the offset; that bit
             // is never the offset's own, because the offset is different.
             blockEnd = wordStart + trailing - 1;
@@ -232,7 +232,7 @@ public sealed class DiffSnapshot
                 blockEnd = Length - 1;
             else
             {
-                int trailing = TrailingZeroCount(~_words[next]);
+                int trailing = BitOperations.TrailingZeroCount(~_words[next]);
                 // Clamped to Length - 1 because unused high bits of the last word are clear and
                 // would otherwise lie past the end.
                 blockEnd = Math.Min(Length - 1, ((long)next << 5) + trailing - 1);
@@ -632,30 +632,5 @@ public sealed class DiffSnapshot
     internal static void SetDifferent(uint[] words, long offset)
     {
         words[checked((int)(offset >> 5))] |= 1u << (int)(offset & 31);
-    }
-
-    private static int TrailingZeroCount(uint value)
-    {
-        int count = 0;
-        // Loops forever when value is zero; every caller checks for a nonzero value first.
-        while ((value & 1) == 0)
-        {
-            count++;
-            value >>= 1;
-        }
-        return count;
-    }
-
-    private static int LeadingZeroCount(uint value)
-    {
-        int count = 0;
-        uint mask = 0x80000000;
-        // Like TrailingZeroCount, this expects a nonzero value.
-        while ((value & mask) == 0)
-        {
-            count++;
-            mask >>= 1;
-        }
-        return count;
     }
 }
